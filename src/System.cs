@@ -12,6 +12,9 @@ namespace Evretro
 	{
         private IntPtr x3_;
 		private static Evretro.Callback xcb_;
+		// Static so the collector never takes a delegate that the module still holds.
+		private static readonly OnGetUserInfoWFn userInfoFn_ = OnGetUserInfoW;
+		private static readonly OnHackDetectedWFn hackDetectedFn_ = OnHackDetectedW;
 
 		public delegate uint OnGetUserInfoWFn(
 			uint    iid,
@@ -26,6 +29,13 @@ namespace Evretro
 			uint    size,
 			IntPtr  ctx);
 
+		public delegate void OnHackDetectedWFn(
+			uint    code,
+			uint    wp,
+			[MarshalAs(UnmanagedType.LPWStr)]
+			string  path,
+			IntPtr  ctx);
+
 		public const  uint ZCWAVE_E_USER_INFO_IS_NOT_READY = 0xE0A00001;
 		public const  uint ZCWAVE_E_USER_INFO_ACCESS_DENIED = 0xE0A00002;
 		public const  uint ZCWAVE_OK                       = 0x00000000;
@@ -37,10 +47,22 @@ namespace Evretro
 			public IntPtr context;
 		}
 
+		[StructLayout(LayoutKind.Sequential)]
+		public struct HackDetectedInfo
+		{
+			public OnHackDetectedWFn fn;
+			public IntPtr context;
+		}
+
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		public delegate bool SendCommandVa(
 			uint     type,
 			ref UserInfo  info);
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		public delegate bool SendHackDetectedCommandVa(
+			uint     type,
+			ref HackDetectedInfo  info);
 
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate uint QueryFunctionFn(
@@ -73,6 +95,7 @@ namespace Evretro
 
 
 		private SendCommandVa SendCommandVa_;
+		private SendHackDetectedCommandVa SendHackDetectedCommandVa_;
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto)]
 		public static extern void OutputDebugString(string message);
@@ -128,6 +151,11 @@ namespace Evretro
 				Marshal.FreeCoTaskMem(newid);
 			return retVal;
 		}
+		[MonoPInvokeCallback(typeof(OnHackDetectedWFn))]
+		private static void OnHackDetectedW(uint code, uint wp, string path, IntPtr ctx)
+		{
+			xcb_.OnHackDetected(code, wp, path);
+		}
 
 		public System(Evretro.Callback xcb)
 		{
@@ -168,7 +196,7 @@ namespace Evretro
 				return false;
 			}
 			SysEnterW_ = (SysEnterWFn)Marshal.GetDelegateForFunctionPointer(fn, typeof(SysEnterWFn));
-			if (SysEnterW_(license, path, flags) == Evretro.System.ZCWAVE_OK)
+			if (SysEnterW_(license, path, flags) != Evretro.System.ZCWAVE_OK)
 			{
 				FreeLibrary(x3_);
 				x3_ = IntPtr.Zero;
@@ -202,8 +230,10 @@ namespace Evretro
 			}
 			SendCommandVa_ = (SendCommandVa)Marshal.GetDelegateForFunctionPointer(
 				fn, typeof(SendCommandVa));
+			SendHackDetectedCommandVa_ = (SendHackDetectedCommandVa)Marshal.GetDelegateForFunctionPointer(
+				fn, typeof(SendHackDetectedCommandVa));
 
-			if (!SetUserInfoCallback())
+			if (!SetUserInfoCallback() || !SetHackDetectedCallback())
 			{
 				FreeLibrary(x3_);
 				x3_ = IntPtr.Zero;
@@ -257,13 +287,24 @@ namespace Evretro
 		public bool SetUserInfoCallback()
 		{
 			UserInfo info = new UserInfo();
-			info.fn = new OnGetUserInfoWFn(OnGetUserInfoW);
+			info.fn = userInfoFn_;
 			info.context = IntPtr.Zero;
 			if (!SendCommandVa_(200, ref info))
 			{
 				return false;
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// Registers OnHackDetectedW with the module through command 201.
+		/// </summary>
+		public bool SetHackDetectedCallback()
+		{
+			HackDetectedInfo info = new HackDetectedInfo();
+			info.fn = hackDetectedFn_;
+			info.context = IntPtr.Zero;
+			return SendHackDetectedCommandVa_(201, ref info);
 		}
 	}
 }
