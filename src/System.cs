@@ -235,6 +235,7 @@ namespace Evretro
 
 			if (!SetUserInfoCallback() || !SetHackDetectedCallback())
 			{
+				SysExit_();
 				FreeLibrary(x3_);
 				x3_ = IntPtr.Zero;
 				return false;
