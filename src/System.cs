@@ -136,7 +136,7 @@ namespace Evretro
 			// Only info id 1 is answered; any other id gets the access-denied code.
 			if (iid != 1)
 			{
-				return (uint)ZCWAVE_E_USER_INFO_ACCESS_DENIED;
+				return ZCWAVE_E_USER_INFO_ACCESS_DENIED;
 			}
 			
 				// Starts as 80 NUL chars; the callback may replace it, and its final length sets
