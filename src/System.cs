@@ -167,15 +167,14 @@ namespace Evretro
 
 		public bool SysEnter(string license, string dir, uint flags)
 		{
-			string path = dir;
 			// Pointer size picks the module: 8 bytes loads x3_x64.xem, 4 loads x3.xem.
 			if (IntPtr.Size == 8)
 			{
-				x3_ = LoadLibraryW(path + "/x3_x64.xem");
+				x3_ = LoadLibraryW(dir + "/x3_x64.xem");
 			}
 			else
 			{
-				x3_ = LoadLibraryW(path + "/x3.xem");
+				x3_ = LoadLibraryW(dir + "/x3.xem");
 			}
 
 			if (x3_ == IntPtr.Zero)
@@ -196,7 +195,7 @@ namespace Evretro
 				return false;
 			}
 			SysEnterW_ = (SysEnterWFn)Marshal.GetDelegateForFunctionPointer(fn, typeof(SysEnterWFn));
-			if (SysEnterW_(license, path, flags) != Evretro.System.ZCWAVE_OK)
+			if (SysEnterW_(license, dir, flags) != Evretro.System.ZCWAVE_OK)
 			{
 				FreeLibrary(x3_);
 				x3_ = IntPtr.Zero;
